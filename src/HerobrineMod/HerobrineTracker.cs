@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using Alnolin.HerobrineMod.Enemies;
 using UnityEngine;
 
 namespace Alnolin.HerobrineMod;

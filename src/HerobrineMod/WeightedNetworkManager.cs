@@ -123,3 +123,11 @@ public class WeightedList
         }
     }
 }
+/// <summary>
+/// A method's weight and its index in WeightedList's method list.
+/// </summary>
+public struct WeightedInfo
+{
+    public int weight;
+    public int index;
+}

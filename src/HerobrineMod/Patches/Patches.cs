@@ -144,7 +144,7 @@ namespace Alnolin.HerobrineMod.Patches
         internal static void AwakePatch(ref StartOfRound __instance)
         {
             // Clears the haunted player every time a StartOfRound awakes.
-            global::HerobrineAI.LastHauntedID = -1;
+            HerobrineAI.LastHauntedID = -1;
             if (!__instance.gameObject.GetComponent<Networking.HerobrineNetworking>())
             {
                 __instance.gameObject.AddComponent<Networking.HerobrineNetworking>();
