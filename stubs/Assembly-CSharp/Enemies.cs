@@ -105,7 +105,7 @@ public class EnemyAI : NetworkBehaviour
         // The enemy's enabled hitboxes touch a player standing in them.
         foreach (BoxCollider hitbox in GetComponentsInChildren<BoxCollider>())
         {
-            if (!hitbox.enabled) continue;
+            if (!hitbox.enabled || hitbox.isTrigger) continue;
             foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
                 if (player.isPlayerControlled && hitbox.Contains(player.transform.position + Vector3.up, 0.5f))
                     OnCollideWithPlayer(player.playerCollider);

@@ -111,6 +111,13 @@ namespace GameNetcodeStuff
             localVisor = eye.transform;
         }
 
+        /// <summary>The ship room is the box around the ship's origin.</summary>
+        private void Update()
+        {
+            Vector3 p = transform.position;
+            isInHangarShipRoom = !isInsideFactory && Mathf.Abs(p.x) < 6 && Mathf.Abs(p.z) < 6 && p.y > -1 && p.y < 5;
+        }
+
         /// <summary>Runs on the client that this player belongs to, when it joins.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ConnectClientToPlayerObject()

@@ -27,19 +27,11 @@ namespace UnityEngine
             Time.fixedDeltaTime = deltaTime;
             Time.time += deltaTime;
 
+            StartNew();
             foreach (var b in Behaviours()) if (b && b.isActiveAndEnabled) Messages.Send(b, "FixedUpdate");
             Physics.SimulateTriggers();
-            foreach (var b in Behaviours())
-            {
-                if (!b || !b.isActiveAndEnabled) continue;
-                if (b is MonoBehaviour mb && !mb.started)
-                {
-                    mb.started = true;
-                    Messages.Send(mb, "Start");
-                    if (!b || !b.isActiveAndEnabled) continue;
-                }
-                Messages.Send(b, "Update");
-            }
+            StartNew();
+            foreach (var b in Behaviours()) if (b && b.isActiveAndEnabled) Messages.Send(b, "Update");
             Coroutine.Tick(endOfFrame: false);
             Coroutine.Tick(endOfFrame: true);
             Object.FlushDestroyed();
@@ -57,6 +49,17 @@ namespace UnityEngine
             Object.FlushDestroyed();
             foreach (GameObject go in Object.Scene.ToArray())
                 if (go && !go.transform.parent && !go.dontDestroyOnLoad) Object.DestroyImmediate(go);
+        }
+
+        /// <summary>Start runs before a behaviour's first FixedUpdate and Update.</summary>
+        private static void StartNew()
+        {
+            foreach (var mb in Behaviours().OfType<MonoBehaviour>())
+            {
+                if (!mb || mb.started || !mb.isActiveAndEnabled) continue;
+                mb.started = true;
+                Messages.Send(mb, "Start");
+            }
         }
 
         private static Behaviour[] Behaviours() =>
