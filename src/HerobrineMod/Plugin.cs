@@ -89,6 +89,8 @@ public class Plugin : BaseUnityPlugin
             );
         TorchMinValue = Config.Bind("Configuration", "Redstone Torch Value Min", 50).Register();
         TorchMaxValue = Config.Bind("Configuration", "Redstone Torch Value Max", 100).Register();
+        TorchMinValue.SettingChanged += TorchValue_SettingChanged;
+        TorchMaxValue.SettingChanged += TorchValue_SettingChanged;
 
         MinecraftMoonMult = Config.Bind("Configuration", "Minecraft Moon Multiplier", 5, "Attempts to multiply the spawn rate for this entity on Minecraft moons.").Register();
         UseMCSkinChance = Config.Bind("Minecraft Skin", "Use Player Skin Chance", 25, new ConfigDescription(

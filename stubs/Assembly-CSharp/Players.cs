@@ -111,11 +111,12 @@ namespace GameNetcodeStuff
             localVisor = eye.transform;
         }
 
-        /// <summary>The ship room is the box around the ship's origin.</summary>
+        /// <summary>The ship room is the box around the ship's origin; held items are where the player is.</summary>
         private void Update()
         {
             Vector3 p = transform.position;
             isInHangarShipRoom = !isInsideFactory && Mathf.Abs(p.x) < 6 && Mathf.Abs(p.z) < 6 && p.y > -1 && p.y < 5;
+            foreach (GrabbableObject item in ItemSlots) if (item) item.isInShipRoom = isInHangarShipRoom;
         }
 
         /// <summary>Runs on the client that this player belongs to, when it joins.</summary>

@@ -131,7 +131,7 @@ namespace UnityEngine
             var now = new HashSet<(Collider, Collider)>();
             foreach (Collider trigger in all.Where(c => c.isTrigger))
                 foreach (Collider other in all)
-                    if (other != trigger && other.gameObject != trigger.gameObject && Overlap(trigger, other))
+                    if (other != trigger && other.gameObject != trigger.gameObject && !now.Contains((other, trigger)) && Overlap(trigger, other))
                         now.Add((trigger, other));
             foreach (var pair in now.Where(p => !touching.Contains(p)).ToArray())
             {
