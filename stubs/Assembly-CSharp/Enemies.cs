@@ -123,11 +123,7 @@ public class EnemyAI : NetworkBehaviour
 
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
 
-    public virtual void EnableEnemyMesh(bool enable, bool overrideDoNotSet = false, bool tamperWithMeshes = false)
-    {
-        foreach (var r in skinnedMeshRenderers) r.enabled = enable;
-        foreach (var r in meshRenderers) r.enabled = enable;
-    }
+    public virtual void EnableEnemyMesh(bool enable, bool overrideDoNotSet = false, bool tamperWithMeshes = false) { }
 
     /// <summary>The local player, when alive, controlled and not in a special state.</summary>
     public PlayerControllerB MeetsStandardPlayerCollisionConditions(Collider other, bool inKillAnimation = false, bool overrideIsInsideFactoryCheck = false)

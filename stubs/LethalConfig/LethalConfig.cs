@@ -70,14 +70,7 @@ namespace LethalConfig.ConfigItems
 
     public class GenericButtonConfigItem : BaseConfigItem
     {
-        private readonly Options.GenericButtonOptions.GenericButtonHandler handler;
-
-        public GenericButtonConfigItem(string section, string name, string description, string buttonText, Options.GenericButtonOptions.GenericButtonHandler handler)
-        {
-            this.handler = handler;
-        }
-
-        public void Click() => handler();
+        public GenericButtonConfigItem(string section, string name, string description, string buttonText, Options.GenericButtonOptions.GenericButtonHandler handler) { }
     }
 }
 

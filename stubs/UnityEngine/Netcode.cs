@@ -33,7 +33,6 @@ namespace Unity.Netcode
 
         public NetworkConfig NetworkConfig = new NetworkConfig();
         public bool IsServer { get; private set; }
-        public bool IsHost => IsServer;
         public ulong LocalClientId { get; private set; }
 
         private void Awake() => Singleton = this;
@@ -60,12 +59,6 @@ namespace Unity.Netcode
             IsSpawned = true;
         }
 
-        public void SpawnWithOwnership(ulong clientId)
-        {
-            Spawn();
-            OwnerClientId = clientId;
-        }
-
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
     }
 
@@ -78,7 +71,6 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => NetworkManager.Singleton && NetworkManager.Singleton.IsServer;
-        public bool IsHost => IsServer;
         public ulong OwnerClientId => NetworkObject ? NetworkObject.OwnerClientId : 0;
         public bool IsOwner => NetworkManager.Singleton && OwnerClientId == NetworkManager.Singleton.LocalClientId;
 

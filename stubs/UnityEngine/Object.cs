@@ -24,7 +24,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
@@ -200,7 +199,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
@@ -238,7 +236,6 @@ namespace UnityEngine
         public string tag { get => ownerObject.tag; set => ownerObject.tag = value; }
         public bool CompareTag(string value) => ownerObject.CompareTag(value);
         public T GetComponent<T>() => ownerObject.GetComponent<T>();
-        public T[] GetComponents<T>() => ownerObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => ownerObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => ownerObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => ownerObject.GetComponentInParent<T>();
@@ -265,8 +262,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
 
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
-
-        public void StopAllCoroutines() => Coroutine.StopAll(this);
     }
 
     public class ScriptableObject : Object

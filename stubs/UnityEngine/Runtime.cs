@@ -11,7 +11,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; internal set; } = 0.02f;
         public static int frameCount { get; internal set; }
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
@@ -24,7 +23,6 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.deltaTime = deltaTime;
-            Time.fixedDeltaTime = deltaTime;
             Time.time += deltaTime;
 
             StartNew();

@@ -45,9 +45,10 @@ public class HauntTests
         HerobrineAI herobrine = Summon(round);
         bool seen = false;
         var states = RunUntilState(round, herobrine, 1);
-        Assert.True(Game.RunUntil(() => (seen |= herobrine.MainRenderer.enabled) && herobrine.currentBehaviourStateIndex == 2, 200f, round));
+        Assert.True(Game.RunUntil(() => (seen |= herobrine.MainRenderer.gameObject.activeSelf) && herobrine.currentBehaviourStateIndex == 2, 200f, round));
 
         Assert.Equal(new[] { 0, 1 }, states);
+        Assert.True(herobrine.creatureAnimator.GetBool("Walk"));
         Assert.True(RoundManager.Instance.lightFlickers > 0);
         Assert.Equal(1f, round.Local.fearLevel);
         Assert.Same(round.Local, herobrine.targetPlayer);
