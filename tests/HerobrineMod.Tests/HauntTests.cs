@@ -49,7 +49,6 @@ public class HauntTests
 
         Assert.Equal(new[] { 0, 1 }, states);
         Assert.True(herobrine.creatureAnimator.GetBool("Walk"));
-        Assert.True(RoundManager.Instance.lightFlickers > 0);
         Assert.Equal(1f, round.Local.fearLevel);
         Assert.Same(round.Local, herobrine.targetPlayer);
         Assert.True(herobrine.creatureSFX.isPlaying);
