@@ -69,7 +69,6 @@ public class EnemyAI : NetworkBehaviour
     public float AIIntervalTime = 0.2f;
     public int currentBehaviourStateIndex;
     public bool isEnemyDead;
-    public bool isClientCalculatingAI;
     public bool isInsidePlayerShip;
     public PlayerControllerB targetPlayer;
     public bool movingTowardsTargetPlayer;
@@ -141,7 +140,6 @@ public class EnemyAI : NetworkBehaviour
 
     public void SetClientCalculatingAI(bool enable)
     {
-        isClientCalculatingAI = enable;
         agent.enabled = enable;
     }
 
@@ -207,11 +205,8 @@ public class AnimatedObjectTrigger : NetworkBehaviour
 
 public class BreakerBox : NetworkBehaviour
 {
-    public bool isPowerOn = true;
-
     public void SetSwitchesOff()
     {
-        isPowerOn = false;
         Debug.Log("[Breaker] switches off");
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the game's player and item classes (the game can't be had here): players with
 // health, fear, inside/outside state, held items and slots, a camera at eye height, death with a
 // ragdoll, and grabbable items that the player grabs, equips, pockets and drops as the game does.
+// Also Steamworks.SteamClient, the Steam client stand-in, signed in as STEAM_NAME when that is set.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,12 +13,10 @@ public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, 
 
 public class Battery
 {
-    public bool empty;
     public float charge = 1f;
 
     public Battery(bool isEmpty, float newCharge)
     {
-        empty = isEmpty;
         charge = newCharge;
     }
 }
@@ -25,7 +24,6 @@ public class Battery
 public class DeadBodyInfo : MonoBehaviour
 {
     public GameNetcodeStuff.PlayerControllerB playerScript;
-    public CauseOfDeath causeOfDeath;
     public Light nightVisionRadar;
 }
 
@@ -35,20 +33,16 @@ public class GrabbableObject : NetworkBehaviour
     public int scrapValue;
     public Battery insertedBattery = new Battery(false, 1f);
     public GameNetcodeStuff.PlayerControllerB playerHeldBy;
-    public bool isHeld;
-    public bool isPocketed;
     public bool isInShipRoom;
 
     public virtual void GrabItem() { }
 
-    public virtual void EquipItem() => isPocketed = false;
+    public virtual void EquipItem() { }
 
-    public virtual void PocketItem() => isPocketed = true;
+    public virtual void PocketItem() { }
 
     public virtual void DiscardItem()
     {
-        isHeld = false;
-        isPocketed = false;
         playerHeldBy = null;
     }
 
@@ -124,7 +118,6 @@ namespace GameNetcodeStuff
         public void ConnectClientToPlayerObject()
         {
             GameNetworkManager.Instance.localPlayerController = this;
-            StartOfRound.Instance.localPlayerController = this;
         }
 
         public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true)
@@ -157,7 +150,6 @@ namespace GameNetcodeStuff
                 GameObject body = Instantiate(StartOfRound.Instance.playerRagdolls[deathAnimation], transform.position + positionOffset, transform.rotation);
                 var info = body.GetComponent<DeadBodyInfo>();
                 info.playerScript = this;
-                info.causeOfDeath = causeOfDeath;
                 if (body.GetComponent<Rigidbody>() is Rigidbody rb) rb.velocity = bodyVelocity;
             }
             StartOfRound.Instance.allPlayersDead = StartOfRound.Instance.allPlayerScripts.All(p => !p.isPlayerControlled);
@@ -189,7 +181,6 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer = item;
             isHoldingObject = true;
             item.playerHeldBy = this;
-            item.isHeld = true;
             item.isInShipRoom = isInHangarShipRoom;
             item.GrabItem();
             item.EquipItem();

@@ -54,8 +54,6 @@ public class HUDManager : NetworkBehaviour
 {
     public static HUDManager Instance { get; private set; }
     public readonly List<string> ChatMessages = new List<string>();
-    public readonly List<string> SignalMessages = new List<string>();
-    public readonly List<ScreenShakeType> CameraShakes = new List<ScreenShakeType>();
 
     private void Awake() => Instance = this;
 
@@ -68,7 +66,6 @@ public class HUDManager : NetworkBehaviour
     public IEnumerator DisplaySignalTranslatorMessage(string signalMessage, int seed, SignalTranslator signalTranslator)
     {
         signalTranslator.timesSendingMessage++;
-        SignalMessages.Add(signalMessage);
         Debug.Log("[Signal] " + signalMessage);
         yield return new WaitForSeconds(0.5f + signalMessage.Length * 0.1f);
         signalTranslator.signalTranslatorCoroutine = null;
@@ -76,7 +73,6 @@ public class HUDManager : NetworkBehaviour
 
     public void ShakeCamera(ScreenShakeType shakeType)
     {
-        CameraShakes.Add(shakeType);
         Debug.Log("[Camera] shake " + shakeType);
     }
 }
@@ -90,12 +86,10 @@ public class StartOfRound : NetworkBehaviour
     public AllItemsList allItemsList;
     public List<GameObject> playerRagdolls = new List<GameObject>();
     public PlayerControllerB[] allPlayerScripts;
-    public PlayerControllerB localPlayerController;
     public EndOfGameStats gameStats;
     public bool allPlayersDead;
     public bool inShipPhase = true;
     public bool hangarDoorsClosed = true;
-    public bool shipIsLeaving;
     public int collidersAndRoomMask = (1 << 8) | (1 << 11);
     public int collidersAndRoomMaskAndDefault = (1 << 0) | (1 << 8) | (1 << 11);
 
@@ -207,7 +201,6 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipLeave()
     {
-        shipIsLeaving = true;
         inShipPhase = true;
         Debug.Log("[Game] the ship leaves " + (currentLevel ? currentLevel.PlanetName : "orbit"));
     }
@@ -224,8 +217,6 @@ public class RoundManager : NetworkBehaviour
     public NavMeshHit navHit;
     public bool GotNavMeshPositionResult;
     public bool hasInitializedLevelRandomSeed;
-    public bool lightsOn = true;
-    public int lightFlickers;
 
     private void Awake() => Instance = this;
 
@@ -234,7 +225,6 @@ public class RoundManager : NetworkBehaviour
     {
         StartOfRound.Instance.currentLevel = newLevel;
         StartOfRound.Instance.inShipPhase = false;
-        StartOfRound.Instance.shipIsLeaving = false;
         GameObject Prop(string propName, Vector3 position, int layer = 0, string tag = "Untagged")
         {
             var go = new GameObject(propName) { layer = layer, tag = tag };
@@ -317,13 +307,11 @@ public class RoundManager : NetworkBehaviour
 
     public void FlickerLights(bool flickerFlashlights = false, bool disableFlashlights = false)
     {
-        lightFlickers++;
         Debug.Log("[Lights] flicker");
     }
 
     public void TurnOnAllLights(bool on)
     {
-        lightsOn = on;
         Debug.Log("[Lights] " + (on ? "on" : "off"));
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for the BepInEx mod loader (not served by any registry here): plug-in attributes, the
 // base plug-in class, the Chainloader that loads the plug-in assemblies of a folder in dependency
-// order, the config file and the log sources.
+// order, the config file and the log sources. It also adds the two HarmonyX members that the
+// plug-in uses: [HarmonyWrapSafe] only marks a patch, and PatchAll(Type) hands on to Lib.Harmony.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,7 +48,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
         internal Type Type;
     }
 
@@ -58,14 +58,12 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         public ManualLogSource Logger { get; }
 
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Type = GetType(), Instance = this };
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
         }
@@ -132,7 +130,7 @@ namespace BepInEx.Bootstrap
                 }
                 Console.WriteLine($"[Info:BepInEx] Loading [{info.Metadata.Name} {info.Metadata.Version}]");
                 PluginInfos[guid] = info;
-                info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(info.Type);
+                ManagerObject.AddComponent(info.Type);
             }
             foreach (var info in found.Values.ToArray()) Load(info);
         }

@@ -25,7 +25,7 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        internal abstract object Clamp(object value);
+        internal virtual object Clamp(object value) => value;
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -40,8 +40,6 @@ namespace BepInEx.Configuration
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
-        internal override object Clamp(object value) => AcceptableValues.Contains((T)value) ? value : AcceptableValues[0];
     }
 
     public class ConfigDescription

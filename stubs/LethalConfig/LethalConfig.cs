@@ -21,10 +21,7 @@ namespace LethalConfig
 
 namespace LethalConfig.ConfigItems
 {
-    public abstract class BaseConfigItem
-    {
-        public bool RequiresRestart { get; protected set; }
-    }
+    public abstract class BaseConfigItem { }
 
     public abstract class BaseValueConfigItem<T> : BaseConfigItem
     {
@@ -33,7 +30,6 @@ namespace LethalConfig.ConfigItems
         protected BaseValueConfigItem(ConfigEntry<T> entry, bool requiresRestart)
         {
             Entry = entry;
-            RequiresRestart = requiresRestart;
         }
 
         /// <summary>What the menu does when the player changes the item.</summary>

@@ -11,8 +11,6 @@ namespace UnityEngine
 {
     public class AudioClip : Object { }
 
-    public class Mesh : Object { }
-
     public class AudioSource : Behaviour
     {
         /// <summary>Every clip name this source played, in order.</summary>
@@ -51,9 +49,8 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
+        public void Play() { }
+        public void Stop() { }
     }
 
     public class Light : Behaviour { }

@@ -49,14 +49,12 @@ namespace Unity.Netcode
     public class NetworkObject : MonoBehaviour
     {
         public ulong OwnerClientId { get; private set; }
-        public bool IsSpawned { get; private set; }
 
-        /// <summary>Only prefabs registered with the network can be spawned, as in Netcode.</summary>
+        /// <summary>Only the server can spawn; whether the prefab is registered is not checked.</summary>
         public void Spawn(bool destroyWithScene = false)
         {
             if (!NetworkManager.Singleton || !NetworkManager.Singleton.IsServer)
                 throw new NotServerException("Only the server can spawn NetworkObjects");
-            IsSpawned = true;
         }
 
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;

@@ -145,7 +145,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform => ownTransform;
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
 
@@ -233,7 +232,6 @@ namespace UnityEngine
         public GameObject gameObject => ownerObject;
         public Transform transform => ownerObject.transform;
         public override string name { get => ownerObject.name; set => ownerObject.name = value; }
-        public string tag { get => ownerObject.tag; set => ownerObject.tag = value; }
         public bool CompareTag(string value) => ownerObject.CompareTag(value);
         public T GetComponent<T>() => ownerObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => ownerObject.GetComponentInChildren<T>(includeInactive);
