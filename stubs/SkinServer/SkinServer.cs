@@ -4,7 +4,8 @@
 //   GET /api.mojang.com/users/profiles/minecraft/<name>          -> {"id","name"} (unknown: 404)
 //   GET /sessionserver.mojang.com/session/minecraft/profile/<id> -> the profile with its textures
 //   GET /textures.minecraft.net/texture/<hash>                   -> the PNG
-// A profile id is computed from the name, a texture hash from the file.
+// A profile id is computed from the name, a texture hash from the file. An empty <name>.png is an
+// account with no custom skin: its profile's textures hold no SKIN.
 using System;
 using System.IO;
 using System.Linq;
@@ -87,7 +88,7 @@ namespace SkinServer
                         timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                         profileId = last,
                         profileName = name,
-                        textures = new { SKIN = new { url = "http://textures.minecraft.net/texture/" + TextureHash(File.ReadAllBytes(file)) } },
+                        textures = new FileInfo(file).Length == 0 ? new object() : new { SKIN = new { url = "http://textures.minecraft.net/texture/" + TextureHash(File.ReadAllBytes(file)) } },
                     });
                     return Json(new
                     {

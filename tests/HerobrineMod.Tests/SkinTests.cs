@@ -27,7 +27,10 @@ public class SkinTests
     [Fact]
     public void OverrideNamesAreFetchedOnceEachAndUnknownNamesSkipped()
     {
-        Fetch("Steve,,steve,Nobody,Alex");
+        // An empty skin file is an account with no custom skin.
+        File.WriteAllBytes(Path.Combine(Game.SkinFolder, "Plain.png"), Array.Empty<byte>());
+        try { Fetch("Steve,,steve,Nobody,Plain,Alex"); }
+        finally { File.Delete(Path.Combine(Game.SkinFolder, "Plain.png")); }
 
         Assert.Equal(2, MCSkinAPI.UsableSkins.Count);
         Assert.All(MCSkinAPI.UsableSkins, s => Assert.Equal((512, 512), (s.Key.width, s.Key.height)));
@@ -132,6 +135,13 @@ public class SkinTests
         Assert.True(remote.skin.isLoaded);
         Assert.False(remote.skin.isLocal);
         Assert.Equal(local.skin.textureId, remote.skin.textureId);
+        Assert.Equal(local.skin.texture.GetPixels32(), remote.skin.texture.GetPixels32());
+
+        // The player changes skin; the other client replaces the one it downloaded.
+        Fetch("Alex");
+        Messages.Send(remote, "SyncSkinClientRpc", local.skin.encodedId, local.skin.isSlim);
+        PlayerLoop.Run(0.2f);
+        Assert.True(remote.skin.isLoaded && remote.skin.isSlim);
         Assert.Equal(local.skin.texture.GetPixels32(), remote.skin.texture.GetPixels32());
     }
 

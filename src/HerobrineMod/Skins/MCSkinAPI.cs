@@ -118,9 +118,9 @@ namespace Alnolin.HerobrineMod.Skins
                 try
                 {
                     // The first property value is Base64-encoded JSON that holds the texture URLs.
-                    // Bad Base64 or bad JSON skips this name.
+                    // Bad Base64, bad JSON or no custom skin skips this name.
                     info = JsonConvert.DeserializeObject<TEXTURE>(Encoding.UTF8.GetString(Convert.FromBase64String(profile.properties[0].value)));
-                    if (info == null) continue;
+                    if (info?.textures?.SKIN == null) continue;
                 }
                 catch { continue; }
 

@@ -64,8 +64,9 @@ namespace Alnolin.HerobrineMod.Skins
         /// </summary>
         public IEnumerator Download()
         {
-            Destroy();
+            // The URL is taken first, because Destroy clears textureId.
             string url = MCSkinAPI.API_TEXTURE + textureId;
+            Destroy();
 
             using (UnityWebRequest www = UnityWebRequestTexture.GetTexture(url))
             {
