@@ -101,7 +101,7 @@ namespace Alnolin.HerobrineMod
                     HerobrineAI.TryRelocatePlayer(lockedPlayer, originLocation, originInside);
                     // Returned to the saved origin facing a random direction.
                     lockedPlayer.TeleportPlayer(originLocation, true, UnityEngine.Random.Range(-180f, 180f));
-                    UnityEngine.Object.Instantiate(leavingEffect, originLocation, Quaternion.identity);
+                    UnityEngine.Object.Instantiate(leavingEffect, originLocation, Quaternion.identity).SetActive(true);
                 }
                 lockedPlayer = null;
                 lockedTransform = null;

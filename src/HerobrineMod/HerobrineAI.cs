@@ -591,8 +591,11 @@ namespace Alnolin.HerobrineMod
 				var dest = TryFindingHauntPosition(false, false, behindPlayer: Random.Range(0, 100) < 50, randomDirectionSamples: Random.Range(0, 100) < 50 ? Random.Range(4, 10) : 0, findNodes: true);
 
 				Logger.LogInfo("Trying to relocate and warp to: " +  dest);
-				agent.Warp(dest);
-				SpawnEffectByIndex(dest, 0);
+				if (dest != Vector3.zero)
+				{
+					agent.Warp(dest);
+					SpawnEffectByIndex(dest, 0);
+				}
 
                 insideLastFrame = hauntingPlayer.isInsideFactory;
 
@@ -807,7 +810,7 @@ namespace Alnolin.HerobrineMod
             UpdateAgentSpeed();
 			// Depends on hauntingPlayer being set; callers only switch state after a target
 			// exists.
-			isInsidePlayerShip = StartOfRound.Instance.hangarDoorsClosed && hauntingPlayer.isInsideFactory;
+			isInsidePlayerShip = StartOfRound.Instance.hangarDoorsClosed && hauntingPlayer.isInHangarShipRoom;
 		}
 
         private void UpdateBodyRotation()
