@@ -38,6 +38,10 @@ public class SkinTests
         Color32 steve = Pixel(MCSkinAPI.UsableSkins[0].Key, 10, 20);
         Assert.Equal((40, 80, 128), (steve.r, steve.g, steve.b));
         Assert.True(MCSkinAPI.PlayerSkin.isLoaded && MCSkinAPI.PlayerSkin.isLocal);
+
+        // Fetching the player's skin again wears the new texture, not the destroyed one.
+        Fetch("Alex");
+        Assert.Same(MCSkinAPI.UsableSkins[0].Key, MCSkinAPI.PlayerSkin.texture);
     }
 
     [Fact]

@@ -169,8 +169,10 @@ namespace Alnolin.HerobrineMod.Skins
                 UsableSkins.Clear();
             }
             // A PlayerSkin with isLocal set keeps its texture reference here, because that texture
-            // belonged to UsableSkins and was destroyed above.
+            // belonged to UsableSkins and was destroyed above; clearing its id and isLoaded makes
+            // the next skin replace it.
             PlayerSkin.Destroy();
+            PlayerSkin.SetTextureID(null, false);
         }
 
         /// <summary>
