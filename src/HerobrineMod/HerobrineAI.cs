@@ -219,9 +219,9 @@ namespace Alnolin.HerobrineMod
 			Logger.LogInfo("Requesting new target.");
 
 			float highestInsanity = 0;
-			int highestKilled = 0;
-            int mostKilled = 0;
-            int mostKilledIndex = 0;
+			int highestTurnAmount = 0;
+            int mostTurnsIndex = 0;
+            int mostInsaneIndex = 0;
 
             PlayerStats[] stats = StartOfRound.Instance.gameStats.allPlayerStats;
             PlayerControllerB[] players = StartOfRound.Instance.allPlayerScripts;
@@ -234,16 +234,16 @@ namespace Alnolin.HerobrineMod
 			// insanity; ties keep the lower index, and with all zeros both stay at 0.
 			for (int i = 0; i < length; i++)
 			{
-				if (stats[i].turnAmount > highestKilled)
+				if (stats[i].turnAmount > highestTurnAmount)
 				{
-					highestKilled = stats[i].turnAmount;
-					mostKilled = i;
+					highestTurnAmount = stats[i].turnAmount;
+					mostTurnsIndex = i;
 				}
 
 				if (players[i].insanityLevel > highestInsanity)
 				{
 					highestInsanity = players[i].insanityLevel;
-					mostKilledIndex = i;
+					mostInsaneIndex = i;
 				}
 			}
 
@@ -268,8 +268,8 @@ namespace Alnolin.HerobrineMod
 				// holding this mod's item scores 100 + 20 + 30 + 250 = 400 before any friend
 				// bonus.
 				chances[i] += 100;
-				if (mostKilledIndex == i) if (highestInsanity > 1f) chances[i] += 15;
-				if (mostKilled == i) chances[i] += 10;
+				if (mostInsaneIndex == i) if (highestInsanity > 1f) chances[i] += 15;
+				if (mostTurnsIndex == i) chances[i] += 10;
 				if (hauntedPlayer.hasBeenCriticallyInjured) chances[i] += 10;
 				if (hauntedPlayer.currentlyHeldObjectServer != null && hauntedPlayer.currentlyHeldObjectServer?.scrapValue > 150) chances[i] += 24;
                 if (hauntedPlayer.currentlyHeldObjectServer != null && hauntedPlayer.currentlyHeldObjectServer?.itemProperties == Plugin.ItemDef) chances[i] += 250;

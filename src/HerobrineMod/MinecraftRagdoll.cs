@@ -57,12 +57,12 @@ public class MinecraftRagdoll : MonoBehaviour
 
         if (minecraftPlayer && minecraftPlayer.skin != null && minecraftPlayer.skin.isLoaded)
         {
-            // Despite the names, true means the skin IS applied. A local skin is applied when
-            // RagdollSkinTexture is on, and another player's skin when ReceiveSkinTextures is on.
-            var ignore_local = (minecraftPlayer.skin.isLocal && Plugin.RagdollSkinTexture.Value);
-            var ignore_others = (!minecraftPlayer.skin.isLocal && Plugin.ReceiveSkinTextures.Value);
+            // A local skin is applied when RagdollSkinTexture is on, and another player's skin
+            // when ReceiveSkinTextures is on.
+            var applyLocal = (minecraftPlayer.skin.isLocal && Plugin.RagdollSkinTexture.Value);
+            var applyOthers = (!minecraftPlayer.skin.isLocal && Plugin.ReceiveSkinTextures.Value);
 
-            if (ignore_local || ignore_others)
+            if (applyLocal || applyOthers)
                 minecraftPlayer.Apply(skinnedMeshRenderer);
         }
 

@@ -29,7 +29,7 @@ namespace Alnolin.HerobrineMod.Patches
     static class PlayerControllerPatch
     {
         [HarmonyPatch("Awake"), HarmonyPostfix, HarmonyWrapSafe]
-        static void StartPatch(PlayerControllerB __instance)
+        static void AwakePatch(PlayerControllerB __instance)
         {
             // Both Awake and ConnectClientToPlayerObject check for the component, so whichever
             // runs first adds it and it is never added twice.

@@ -218,12 +218,12 @@ namespace Alnolin.HerobrineMod.Skins
             original.filterMode = FilterMode.Point;
             // A height of 32 marks the legacy 64x32 layout. Only those skins go through the
             // conversion below.
-            bool isHd = original.height == 32;
+            bool isLegacy = original.height == 32;
             // A transparent pixel at (50,45) marks a slim skin. Legacy-layout skins are always
             // treated as classic.
-            bool isSlim = !isHd && original.GetPixel(50, 45).a < 0.5f;
+            bool isSlim = !isLegacy && original.GetPixel(50, 45).a < 0.5f;
 
-            if (isHd)
+            if (isLegacy)
             {
                 Log.Info("Attempting to convert skin texture from '64x32' to '64x64'");
                 Texture2D skin = new Texture2D(64, 64, original.format, false) { filterMode = FilterMode.Point };
@@ -280,16 +280,16 @@ namespace Alnolin.HerobrineMod.Skins
         private static Texture2D ResizeTexture(Texture2D source, int newWidth, int newHeight)
         {
             Texture2D result = new Texture2D(newWidth, newHeight, source.format, false) { filterMode = FilterMode.Point };
-            float pixelXStickWidth = result.width;
-            float pixelYStickWidth = result.height;
+            float scaledWidth = result.width;
+            float scaledHeight = result.height;
 
             for (int y = 0; y < result.height; ++y)
             {
                 for (int x = 0; x < result.width; ++x)
                 {
                     // This is nearest-neighbour sampling: from 512 down to 64, x=15 maps to u=1.
-                    int u = Mathf.FloorToInt((x / pixelXStickWidth) * source.width);
-                    int v = Mathf.FloorToInt((y / pixelYStickWidth) * source.height);
+                    int u = Mathf.FloorToInt((x / scaledWidth) * source.width);
+                    int v = Mathf.FloorToInt((y / scaledHeight) * source.height);
                     result.SetPixel(x, y, source.GetPixel(u, v));
                 }
             }
