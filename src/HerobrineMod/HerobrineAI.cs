@@ -1200,8 +1200,7 @@ namespace Alnolin.HerobrineMod
 		private void SetHauntStarePosition(Vector3 newPosition)
 		{
 			stareFailed = false;
-			Vector3 randomNavMeshPositionInRadiusSpherical = RoundManager.Instance.GetRandomNavMeshPositionInRadiusSpherical(newPosition, 1f, navHit);
-			agent.Warp(randomNavMeshPositionInRadiusSpherical);
+			agent.Warp(RoundManager.Instance.GetRandomNavMeshPositionInRadiusSpherical(newPosition, 1f, navHit));
 			moveTowardsDestination = false;
 			destination = transform.position;
 			agent.SetDestination(destination);
@@ -1374,16 +1373,13 @@ namespace Alnolin.HerobrineMod
 				return;
 			}
 
-            Vector3 vector;
-			Vector3 position;
             if (UnityEngine.Random.Range(0, 100) < 35)
             {
-                position = hauntingPlayer.transform.position - transform.position;
-                vector = position.normalized * UnityEngine.Random.Range(15f, 30f);
+                Vector3 launch = (hauntingPlayer.transform.position - transform.position).normalized * UnityEngine.Random.Range(15f, 30f);
                 // Launch vector points away from the entity at 15–30 horizontally with 10–15
                 // upward.
-                vector.y = UnityEngine.Random.Range(10f, 15f);
-                minecraftPlayer.ExplodePlayer(vector);
+                launch.y = UnityEngine.Random.Range(10f, 15f);
+                minecraftPlayer.ExplodePlayer(launch);
             }
 			else
 			{

@@ -44,8 +44,7 @@ public class LauncherSkins
                 return false;
             }
 
-            var result = JsonConvert.DeserializeObject<LauncherSkins>(File.ReadAllText(DataLocation));
-            skins = result;
+            skins = JsonConvert.DeserializeObject<LauncherSkins>(File.ReadAllText(DataLocation));
             return true;
         }
         catch (Exception)
