@@ -405,7 +405,7 @@ namespace Alnolin.HerobrineMod
 					var constraint = EntityLookAt.GetSource(0);
 					constraint.sourceTransform = hauntingPlayer.gameplayCamera.transform;
 					EntityLookAt.SetSource(0, constraint);
-					SwitchState(0);
+					SwitchState((int)BehaviourIndex.Stalking);
 					// For a requested retarget the counter and timer are zeroed, so the first
 					// stalking step fires on the next Update.
 					if (lastTargetWasRequested)
@@ -507,14 +507,14 @@ namespace Alnolin.HerobrineMod
 					{
 						// Running out of sightings escalates to the next state; in the company
 						// building the first state escalates after a single sighting.
-						if (--stateActionCounter <= 0 || (isInCompanyBuilding && currentBehaviourStateIndex == 0))
+						if (--stateActionCounter <= 0 || (isInCompanyBuilding && currentBehaviourStateIndex == (int)BehaviourIndex.Stalking))
 						{
 							if (Random.Range(0, 100) < 80)
 							{
 								FlipLightsBreakerServerRpc();
 								RoundManager.Instance.FlickerLights(true, true);
 							}
-							if (currentBehaviourStateIndex == 0)
+							if (currentBehaviourStateIndex == (int)BehaviourIndex.Stalking)
 							{
 								SendRandomSignal(30);
 							}
@@ -603,7 +603,7 @@ namespace Alnolin.HerobrineMod
 			else if (currentTime > stateActionTimer || distance > 100f)
 			{
                 currentStateInfo.PlayRandomVanishClip(AudioSFX);
-                SwitchState(1);
+                SwitchState((int)BehaviourIndex.Creeping);
 				if (Random.Range(0, 100) < 50)
 				{
                     RequestNewTargetServerRpc();
@@ -689,7 +689,7 @@ namespace Alnolin.HerobrineMod
 		private void UpdateAgentSpeed()
 		{
 			// This value is always overwritten by the branch below.
-			if (currentBehaviourStateIndex < 2) currentAgentSpeed = 0f;
+			if (currentBehaviourStateIndex < (int)BehaviourIndex.Attacking) currentAgentSpeed = 0f;
 			if (!hauntingPlayer.isHoldingObject)
 			{
                 currentAgentSpeed = AgentSpeeds.x;
@@ -775,7 +775,7 @@ namespace Alnolin.HerobrineMod
 			currentStateInfo = StateInfos[index];
 
 			SwitchToBehaviourStateOnLocalClient(index);
-			bool isInChase = index == 2;
+			bool isInChase = index == (int)BehaviourIndex.Attacking;
 
 
 			stateActionTimer = currentStateInfo.GetInterval();
@@ -878,21 +878,21 @@ namespace Alnolin.HerobrineMod
 
 			if (!hauntingLocalPlayer)
 			{
-				if(currentBehaviourStateIndex != 0) {
-					SwitchState(0);
+				if(currentBehaviourStateIndex != (int)BehaviourIndex.Stalking) {
+					SwitchState((int)BehaviourIndex.Stalking);
 				}
                 return;
 			}
 
             switch (currentBehaviourStateIndex)
 			{
-				case 0:
+				case (int)BehaviourIndex.Stalking:
 					State_Stalking();
 					break;
-				case 1:
+				case (int)BehaviourIndex.Creeping:
 					State_Creeping();
 					break;
-				case 2:
+				case (int)BehaviourIndex.Attacking:
 					State_Chasing();
 					break;
 				default:
@@ -920,7 +920,7 @@ namespace Alnolin.HerobrineMod
 		public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitId = -1)
 		{
 			// Hits only count during the chase and on the owning client.
-			if (!IsOwner || currentBehaviourStateIndex != 2) return;
+			if (!IsOwner || currentBehaviourStateIndex != (int)BehaviourIndex.Attacking) return;
 
 			Vector3 destination = transform.position;
 			bool destFound = false;
@@ -1042,7 +1042,7 @@ namespace Alnolin.HerobrineMod
 
             // Exit tracking only runs for the local victim while inside during the chase;
             // otherwise any tracked exit is cleared.
-            if (!isHauntingLocal || !hauntingPlayer.isInsideFactory || currentBehaviourStateIndex != 2)
+            if (!isHauntingLocal || !hauntingPlayer.isInsideFactory || currentBehaviourStateIndex != (int)BehaviourIndex.Attacking)
 			{
 				if(currentExit != null)
 				{
@@ -1144,11 +1144,11 @@ namespace Alnolin.HerobrineMod
 			if (playerControllerB == null) return;
 			if(playerControllerB == hauntingPlayer)
 			{
-                if (currentBehaviourStateIndex == 2)
+                if (currentBehaviourStateIndex == (int)BehaviourIndex.Attacking)
 				{
 					Plugin.OnTouchEffect.Run(this);
                     currentStateInfo.PlayRandomVanishClip(AudioSFX);
-					SwitchState(1);
+					SwitchState((int)BehaviourIndex.Creeping);
 					if (!hauntingPlayer.isPlayerDead)
 					{
                         GoSomewhereElse();
@@ -1181,7 +1181,7 @@ namespace Alnolin.HerobrineMod
 			MainRenderer.enabled = enable;
 
 			EntityHitbox.enabled = enable;
-			ScanNodeHitbox.enabled = enable && currentBehaviourStateIndex == 2;
+			ScanNodeHitbox.enabled = enable && currentBehaviourStateIndex == (int)BehaviourIndex.Attacking;
 			// The extra object is active exactly while the scan node is, i.e. visible during the
 			// chase.
 			antiCheatObj.SetActive(ScanNodeHitbox.enabled);
