@@ -13,7 +13,7 @@ namespace Alnolin.HerobrineMod;
 
 [BepInPlugin(pluginGUID, pluginName, pluginVersion)]
 [BepInDependency(depGUID, BepInDependency.DependencyFlags.SoftDependency)]
-[CompatibleDependency("ainavt.lc.lethalconfig", typeof(LethalConfigUtils))]
+[CompatibleDependency(LethalConfigUtils.GUID, typeof(LethalConfigUtils))]
 public class Plugin : BaseUnityPlugin
 {
     public const string pluginGUID = "Alnolin.HerobrineMod";
